@@ -1,0 +1,256 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using NCrontab;
+
+namespace ZENVAFEN.CronTaskScheduler
+{
+    /// <summary>
+    /// Turns cron schedules into queued runs once a minute and keeps run statistics from completion
+    /// notifications.
+    /// </summary>
+    public class ScheduleManager : IScheduleManager
+    {
+        private INotificationProvider notificationProvider;
+        private IRunTimeManager runTimeManager;
+
+        private Timer scheduleTimer;
+        private ITaskRepository taskRespository;
+
+        public ScheduleManager(ITaskRepository taskRepository, IRunTimeManager runTimeManager,
+            INotificationProvider notificationProvider)
+        {
+            this.notificationProvider = notificationProvider;
+            this.taskRespository = taskRepository;
+            this.runTimeManager = runTimeManager;
+
+            // Subscribing here is what keeps RunStats updated; without it counts and last run
+            // times would never change.
+            notificationProvider.AddRunCompleteHandler(RunComplete);
+        }
+
+        public TaskDefinition AddTaskDefinition(TaskDefinition taskDefinition)
+        {
+            Require("TaskName", taskDefinition.TaskName);
+            Require("TaskType", taskDefinition.TaskType);
+
+            // A missing UniqueID falls back to TaskName, so two definitions with the same name and
+            // no UniqueID are rejected as duplicates.
+            taskDefinition.UniqueID = taskDefinition.UniqueID ?? taskDefinition.TaskName;
+
+            if (taskRespository.AllTaskDefinitions.Any(a => a.UniqueID == taskDefinition.UniqueID))
+                throw new InvalidOperationException("Task already defined with UniqueID of " + taskDefinition.UniqueID);
+
+            // StandardTask subclasses get the default executor; any other task type must name an
+            // ExecutorType or the Require call throws.
+            if (taskDefinition.TaskType.IsSubclassOf(typeof (StandardTask))
+                && taskDefinition.ExecutorType == null)
+                taskDefinition.ExecutorType = typeof (StandardTaskExecutor);
+            else if (taskDefinition.ExecutorType == null)
+                Require("ExecutorType", taskDefinition.ExecutorType);
+
+            taskRespository.AllTaskDefinitions.Add(taskDefinition);
+            // Adding the RunStat here throws if the definition object is already a key, even when
+            // its UniqueID differs.
+            taskRespository.RunStats.Add(taskDefinition, new RunStat());
+
+            return taskDefinition;
+        }
+
+        public TaskDefinition AddTaskDefinition(string cronTabExpression, TaskDefinition taskDefinition)
+        {
+            taskDefinition = AddTaskDefinition(taskDefinition);
+            AddSchedule(cronTabExpression, taskDefinition);
+            return taskDefinition;
+        }
+
+        public void ClearAllTaskDefinitions()
+        {
+            // Only definitions are removed; schedules and run stats stay keyed by the old
+            // definitions and keep firing.
+            taskRespository.AllTaskDefinitions.Clear();
+        }
+
+        public DateTime GetNextScheduledTime(DateTime startTime, string cronTabExpression)
+        {
+            // The search window is one minute wide: from hh:mm:00 to hh:mm:59, so only a match in
+            // the start minute itself can be found.
+            startTime = startTime.ToTheMinute();
+            // We seconds to NextOccurence since it is not inclusive of the specified DateTime
+            DateTime endTime = startTime.AddSeconds(59);
+
+            // Parse throws on an invalid expression, so a bad expression stored with
+            // AddTaskDefinition fails every minute tick.
+            CrontabSchedule schedule = NCrontab.CrontabSchedule.Parse(cronTabExpression);
+
+            DateTime next = schedule.GetNextOccurrence(startTime, endTime);
+
+            // Seconds are dropped so the result compares equal to a minute-truncated now in
+            // IsReadyToRunNow.
+            next = new DateTime(next.Year, next.Month, next.Day, next.Hour, next.Minute, 0);
+
+            return next;
+        }
+
+        public DateTime? GetNextScheduledTime(DateTime startTime, TaskDefinition taskDefinition)
+        {
+            // A task without any schedule has no next time and returns null rather than throwing.
+            if (!taskRespository.Schedules.ContainsKey(taskDefinition))
+                return null;
+
+            // Get all possibilties
+            var dates = taskRespository.Schedules[taskDefinition].Select(s => GetNextScheduledTime(startTime, s)).ToList();
+
+            // Return the earliest item
+            return dates.Min();
+        }
+
+        public int GetRunCount()
+        {
+            return taskRespository.RunStats.Sum(rs => rs.Value.Error + rs.Value.Success);
+        }
+
+        public int GetRunCount(string taskName)
+        {
+            // GetDef throws when no unique ID matches and the name matches zero or several tasks.
+            RunStat rs = GetRunStat(GetDef(taskName));
+            return rs.Error + rs.Success;
+        }
+
+        public bool HasPendingTasks()
+        {
+            return runTimeManager.PendingTasks.Count > 0;
+        }
+
+        public bool IsBusy()
+        {
+            return runTimeManager.ExecutingTasks.Count > 0;
+        }
+
+        public void RunNow(string taskName)
+        {
+            var def = GetDef(taskName);
+            // LastRunTime is set at queue time here and overwritten again when the run completes.
+            GetRunStat(def).LastRunTime = DateTime.Now;
+            runTimeManager.QueueTask(def);
+        }
+
+        public void RunNow(TaskDefinition taskDefinition)
+        {
+            runTimeManager.QueueTask(taskDefinition);
+        }
+
+        public void Start()
+        {
+            // First tick lands at the next whole minute, e.g. started at 10:15:42 it waits 18
+            // seconds, then fires every minute.
+            scheduleTimer = new Timer(QueueScheduledTasks, this, TimeSpan.FromSeconds(60 - DateTime.Now.Second),
+                TimeSpan.FromMinutes(1));
+        }
+
+        public void Stop(bool forceClose = false)
+        {
+            // Without forceClose this blocks until executing tasks drain; pending queued tasks are
+            // not waited for.
+            if (!forceClose && IsBusy())
+                while (IsBusy())
+                    Thread.Sleep(100);
+            else
+                runTimeManager.EndAllTasks();
+            scheduleTimer.Dispose();
+            scheduleTimer = null;
+        }
+
+        public bool TaskExists<T>() where T : StandardTask
+        {
+            return taskRespository.AllTaskDefinitions.Any(a => a.TaskType == typeof (T));
+        }
+
+        public bool TaskExists(string taskName)
+        {
+            return taskRespository.AllTaskDefinitions.Any(a => a.TaskName == taskName);
+        }
+
+        /// <summary>
+        /// Timer callback; the manager is passed as state because the method is static.
+        /// </summary>
+        private static void QueueScheduledTasks(object state)
+        {
+            var sm = state as ScheduleManager;
+            // ToList snapshots the matches before RunNow runs, so the schedule dictionary is not
+            // enumerated while queueing.
+            sm.taskRespository.Schedules.Where(s => sm.IsReadyToRunNow(s))
+                .ToList()
+                .ForEach(f => sm.RunNow(f.Key));
+        }
+
+        private void AddSchedule(string cronTabExpression, TaskDefinition taskDefinition)
+        {
+            if (!taskRespository.Schedules.ContainsKey(taskDefinition))
+                taskRespository.Schedules.Add(taskDefinition, new List<string>());
+
+            taskRespository.Schedules[taskDefinition].Add(cronTabExpression);
+        }
+
+        private TaskDefinition GetDef(string taskNameOrUniqueId)
+        {
+            // First look for unique Id
+            var def = taskRespository.AllTaskDefinitions.FirstOrDefault(f => f.UniqueID == taskNameOrUniqueId);
+            // An exact UniqueID match wins over a TaskName match.
+            if (def != null)
+                return def;
+
+            // Look for name match
+            var def2 = taskRespository.AllTaskDefinitions.Where(f => f.TaskName == taskNameOrUniqueId);
+
+            // A name shared by several tasks is treated as not found rather than picking one.
+            if (def2.Count() == 1)
+                return def2.First();
+
+            throw new InvalidOperationException("Task not found with UniqueID or name of " + taskNameOrUniqueId);
+        }
+
+        private TaskDefinition GetDef(Type taskType)
+        {
+            return taskRespository.AllTaskDefinitions.FirstOrDefault(f => taskType == f.TaskType);
+        }
+
+        private RunStat GetRunStat(TaskDefinition taskDefinition)
+        {
+            // Creates an empty RunStat on demand so completion of an unregistered definition still
+            // gets counted.
+            if (!taskRespository.RunStats.ContainsKey(taskDefinition))
+                taskRespository.RunStats.Add(taskDefinition, new RunStat());
+
+            return taskRespository.RunStats[taskDefinition];
+        }
+
+        private bool IsReadyToRunNow(KeyValuePair<TaskDefinition, List<string>> scheduledTask)
+        {
+            DateTime now = DateTime.Now.ToTheMinute();
+
+            DateTime? next = GetNextScheduledTime(now, scheduledTask.Key);
+
+            // True only when a schedule matches the current minute, e.g. at 10:15:30 it needs a
+            // match at 10:15:00.
+            return next != null && next == now;
+        }
+
+        private void Require(string propertyName, object value)
+        {
+            if (value == null)
+                throw new Exception("Property cannot be null: " + propertyName);
+        }
+
+        private void RunComplete(TaskRunResult result)
+        {
+            RunStat r = GetRunStat(result.TaskDefinition);
+            r.LastRunTime = DateTime.Now;
+            if (result.Success)
+                r.Success++;
+            else
+                r.Error++;
+        }
+    }
+}
