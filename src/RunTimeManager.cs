@@ -16,6 +16,10 @@ namespace ZENVAFEN.CronTaskScheduler
 
         private Timer queueTimer;
 
+        // Tasks are queued, started and finished on different threads; the queues and the
+        // tracking lists are changed only under this lock.
+        private object queueLock = new object();
+
         // Manage the queuing of tasks
         private Queue<TaskDefinition> qGlobalParallel = new Queue<TaskDefinition>();
         private Queue<TaskDefinition> qGlobalSeq = new Queue<TaskDefinition>();
@@ -40,40 +44,46 @@ namespace ZENVAFEN.CronTaskScheduler
         {
             // Only the tracking lists are cleared; queued items remain in the queues and running
             // tasks keep running.
-            PendingTasks.Clear();
-            ExecutingTasks.Clear();
+            lock (queueLock)
+            {
+                PendingTasks.Clear();
+                ExecutingTasks.Clear();
+            }
         }
 
         public void QueueTask(TaskDefinition task)
         {
-            Queue<TaskDefinition> queue = null;
-
-            switch (task.RunMode)
+            lock (queueLock)
             {
-                case TaskRunMode.GlobalSequential:
-                    queue = qGlobalSeq;
-                    break;
+                Queue<TaskDefinition> queue = null;
 
-                case TaskRunMode.GlobalParallel:
-                    queue = qGlobalParallel;
-                    break;
+                switch (task.RunMode)
+                {
+                    case TaskRunMode.GlobalSequential:
+                        queue = qGlobalSeq;
+                        break;
 
-                case TaskRunMode.GroupSequential:
-                    // A null GroupName throws here because it cannot be a dictionary key.
-                    if (!qGroupSeq.ContainsKey(task.GroupName))
-                        qGroupSeq.Add(task.GroupName, new Queue<TaskDefinition>());
+                    case TaskRunMode.GlobalParallel:
+                        queue = qGlobalParallel;
+                        break;
 
-                    queue = qGroupSeq[task.GroupName];
-                    break;
+                    case TaskRunMode.GroupSequential:
+                        // A null GroupName throws here because it cannot be a dictionary key.
+                        if (!qGroupSeq.ContainsKey(task.GroupName))
+                            qGroupSeq.Add(task.GroupName, new Queue<TaskDefinition>());
 
-                default:
-                    throw new ArgumentException("Unknown TaskRunMode", task.RunMode.ToString());
+                        queue = qGroupSeq[task.GroupName];
+                        break;
+
+                    default:
+                        throw new ArgumentException("Unknown TaskRunMode", task.RunMode.ToString());
+                }
+
+                // Added to PendingTasks before enqueueing so HasPendingTasks never misses a task the
+                // timer could dequeue.
+                PendingTasks.Add(task);
+                queue.Enqueue(task);
             }
-
-            // Added to PendingTasks before enqueueing so HasPendingTasks never misses a task the
-            // timer could dequeue.
-            PendingTasks.Add(task);
-            queue.Enqueue(task);
         }
 
         private void ExecuteTask(TaskDefinition taskDefinition)
@@ -106,7 +116,10 @@ namespace ZENVAFEN.CronTaskScheduler
                 {
                     // Removal happens before notifying, so a handler that checks IsBusy sees the
                     // finished task gone.
-                    ExecutingTasks.Remove(taskDefinition);
+                    lock (queueLock)
+                    {
+                        ExecutingTasks.Remove(taskDefinition);
+                    }
                     notificationProvider.RunComplete(new TaskRunResult {Success = result, TaskDefinition = taskDefinition,
                         Message = message});
                 });
@@ -116,21 +129,24 @@ namespace ZENVAFEN.CronTaskScheduler
         {
             var taskManager = state as RunTimeManager;
 
-            // Parallel tasks are all started in one tick without waiting for each other.
-            while (taskManager.qGlobalParallel.Count > 0)
-                taskManager.ExecuteTask(taskManager.qGlobalParallel.Dequeue());
+            lock (taskManager.queueLock)
+            {
+                // Parallel tasks are all started in one tick without waiting for each other.
+                while (taskManager.qGlobalParallel.Count > 0)
+                    taskManager.ExecuteTask(taskManager.qGlobalParallel.Dequeue());
 
-            // At most one GlobalSequential task starts per tick and only while none is executing.
-            if (taskManager.qGlobalSeq.Count > 0)
-                if (!taskManager.ExecutingTasks.Any(a => a.RunMode == TaskRunMode.GlobalSequential))
-                    taskManager.ExecuteTask(taskManager.qGlobalSeq.Dequeue());
+                // At most one GlobalSequential task starts per tick and only while none is executing.
+                if (taskManager.qGlobalSeq.Count > 0)
+                    if (!taskManager.ExecutingTasks.Any(a => a.RunMode == TaskRunMode.GlobalSequential))
+                        taskManager.ExecuteTask(taskManager.qGlobalSeq.Dequeue());
 
-            // Each group runs one task at a time, matched on GroupName of any executing task
-            // regardless of its run mode.
-            foreach (var group in taskManager.qGroupSeq)
-                if (group.Value.Count > 0)
-                    if (!taskManager.ExecutingTasks.Any(a => a.GroupName == group.Key))
-                        taskManager.ExecuteTask(taskManager.qGroupSeq[group.Key].Dequeue());
+                // Each group runs one task at a time, matched on GroupName of any executing task
+                // regardless of its run mode.
+                foreach (var group in taskManager.qGroupSeq)
+                    if (group.Value.Count > 0)
+                        if (!taskManager.ExecutingTasks.Any(a => a.GroupName == group.Key))
+                            taskManager.ExecuteTask(taskManager.qGroupSeq[group.Key].Dequeue());
+            }
         }
     }
 }

@@ -74,17 +74,15 @@ namespace ZENVAFEN.CronTaskScheduler
 
         public DateTime GetNextScheduledTime(DateTime startTime, string cronTabExpression)
         {
-            // The search window is one minute wide: from hh:mm:00 to hh:mm:59, so only a match in
-            // the start minute itself can be found.
+            // The start minute itself counts: NCrontab looks after its base time, so the base is
+            // the minute before.
             startTime = startTime.ToTheMinute();
-            // We seconds to NextOccurence since it is not inclusive of the specified DateTime
-            DateTime endTime = startTime.AddSeconds(59);
 
             // Parse throws on an invalid expression, so a bad expression stored with
             // AddTaskDefinition fails every minute tick.
             CrontabSchedule schedule = NCrontab.CrontabSchedule.Parse(cronTabExpression);
 
-            DateTime next = schedule.GetNextOccurrence(startTime, endTime);
+            DateTime next = schedule.GetNextOccurrence(startTime.AddMinutes(-1));
 
             // Seconds are dropped so the result compares equal to a minute-truncated now in
             // IsReadyToRunNow.
@@ -245,12 +243,16 @@ namespace ZENVAFEN.CronTaskScheduler
 
         private void RunComplete(TaskRunResult result)
         {
-            RunStat r = GetRunStat(result.TaskDefinition);
-            r.LastRunTime = DateTime.Now;
-            if (result.Success)
-                r.Success++;
-            else
-                r.Error++;
+            // Parallel tasks complete on several threads at once; unlocked, counts were lost.
+            lock (taskRespository)
+            {
+                RunStat r = GetRunStat(result.TaskDefinition);
+                r.LastRunTime = DateTime.Now;
+                if (result.Success)
+                    r.Success++;
+                else
+                    r.Error++;
+            }
         }
     }
 }
