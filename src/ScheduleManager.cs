@@ -60,6 +60,9 @@ namespace ZENVAFEN.CronTaskScheduler
 
         public TaskDefinition AddTaskDefinition(string cronTabExpression, TaskDefinition taskDefinition)
         {
+            // Parsed before anything is stored: a bad expression throws here, not on the timer
+            // thread at the next minute tick, where it would end the process.
+            CrontabSchedule.Parse(cronTabExpression);
             taskDefinition = AddTaskDefinition(taskDefinition);
             AddSchedule(cronTabExpression, taskDefinition);
             return taskDefinition;
@@ -78,8 +81,7 @@ namespace ZENVAFEN.CronTaskScheduler
             // the minute before.
             startTime = startTime.ToTheMinute();
 
-            // Parse throws on an invalid expression, so a bad expression stored with
-            // AddTaskDefinition fails every minute tick.
+            // Parse throws on an invalid expression.
             CrontabSchedule schedule = NCrontab.CrontabSchedule.Parse(cronTabExpression);
 
             DateTime next = schedule.GetNextOccurrence(startTime.AddMinutes(-1));

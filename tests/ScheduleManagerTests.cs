@@ -47,6 +47,8 @@ namespace ZENVAFEN.CronTaskScheduler.Tests
             Assert.Equal("Property cannot be null: ExecutorType",
                 Assert.Throws<Exception>(() => manager.AddTaskDefinition(new TaskDefinition {TaskName = "B", TaskType = typeof (string)})).Message);
             Assert.Throws<InvalidOperationException>(() => manager.AddTaskDefinition(new TaskDefinition {TaskName = "Ok", TaskType = typeof (FailTask)}));
+            Assert.Throws<CrontabException>(() => manager.AddTaskDefinition("60 * * * *", new TaskDefinition {TaskName = "C", TaskType = typeof (OkTask)}));
+            Assert.False(manager.TaskExists("C"));
         }
 
         [Fact]
