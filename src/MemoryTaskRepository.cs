@@ -9,13 +9,13 @@ namespace ZENVAFEN.CronTaskScheduler
     public class MemoryTaskRepository : ITaskRepository
     {
         private List<TaskDefinition> taskDefinitions;
-        private Dictionary<TaskDefinition, RunStat> runCounts;
+        private Dictionary<TaskDefinition, RunStat> runStats;
         private Dictionary<TaskDefinition, List<string>> schedules;
 
         public MemoryTaskRepository()
         {
             taskDefinitions = new List<TaskDefinition>();
-            runCounts = new Dictionary<TaskDefinition, RunStat>();
+            runStats = new Dictionary<TaskDefinition, RunStat>();
             schedules = new Dictionary<TaskDefinition, List<string>>();
         }
 
@@ -26,7 +26,7 @@ namespace ZENVAFEN.CronTaskScheduler
 
         public Dictionary<TaskDefinition, RunStat> RunStats
         {
-            get { return runCounts; }
+            get { return runStats; }
         }
 
         public Dictionary<TaskDefinition, List<string>> Schedules

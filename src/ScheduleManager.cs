@@ -16,13 +16,13 @@ namespace ZENVAFEN.CronTaskScheduler
         private IRunTimeManager runTimeManager;
 
         private Timer scheduleTimer;
-        private ITaskRepository taskRespository;
+        private ITaskRepository taskRepository;
 
         public ScheduleManager(ITaskRepository taskRepository, IRunTimeManager runTimeManager,
             INotificationProvider notificationProvider)
         {
             this.notificationProvider = notificationProvider;
-            this.taskRespository = taskRepository;
+            this.taskRepository = taskRepository;
             this.runTimeManager = runTimeManager;
 
             // Subscribing here is what keeps RunStats updated; without it counts and last run
@@ -39,7 +39,7 @@ namespace ZENVAFEN.CronTaskScheduler
             // no UniqueID are rejected as duplicates.
             taskDefinition.UniqueID = taskDefinition.UniqueID ?? taskDefinition.TaskName;
 
-            if (taskRespository.AllTaskDefinitions.Any(a => a.UniqueID == taskDefinition.UniqueID))
+            if (taskRepository.AllTaskDefinitions.Any(a => a.UniqueID == taskDefinition.UniqueID))
                 throw new InvalidOperationException("Task already defined with UniqueID of " + taskDefinition.UniqueID);
 
             // StandardTask subclasses get the default executor; any other task type must name an
@@ -50,10 +50,10 @@ namespace ZENVAFEN.CronTaskScheduler
             else if (taskDefinition.ExecutorType == null)
                 Require("ExecutorType", taskDefinition.ExecutorType);
 
-            taskRespository.AllTaskDefinitions.Add(taskDefinition);
+            taskRepository.AllTaskDefinitions.Add(taskDefinition);
             // Adding the RunStat here throws if the definition object is already a key, even when
             // its UniqueID differs.
-            taskRespository.RunStats.Add(taskDefinition, new RunStat());
+            taskRepository.RunStats.Add(taskDefinition, new RunStat());
 
             return taskDefinition;
         }
@@ -72,7 +72,7 @@ namespace ZENVAFEN.CronTaskScheduler
         {
             // Only definitions are removed; schedules and run stats stay keyed by the old
             // definitions and keep firing.
-            taskRespository.AllTaskDefinitions.Clear();
+            taskRepository.AllTaskDefinitions.Clear();
         }
 
         public DateTime GetNextScheduledTime(DateTime startTime, string cronTabExpression)
@@ -96,11 +96,11 @@ namespace ZENVAFEN.CronTaskScheduler
         public DateTime? GetNextScheduledTime(DateTime startTime, TaskDefinition taskDefinition)
         {
             // A task without any schedule has no next time and returns null rather than throwing.
-            if (!taskRespository.Schedules.ContainsKey(taskDefinition))
+            if (!taskRepository.Schedules.ContainsKey(taskDefinition))
                 return null;
 
             // Get all possibilties
-            var dates = taskRespository.Schedules[taskDefinition].Select(s => GetNextScheduledTime(startTime, s)).ToList();
+            var dates = taskRepository.Schedules[taskDefinition].Select(s => GetNextScheduledTime(startTime, s)).ToList();
 
             // Return the earliest item
             return dates.Min();
@@ -108,7 +108,7 @@ namespace ZENVAFEN.CronTaskScheduler
 
         public int GetRunCount()
         {
-            return taskRespository.RunStats.Sum(rs => rs.Value.Error + rs.Value.Success);
+            return taskRepository.RunStats.Sum(rs => rs.Value.Error + rs.Value.Success);
         }
 
         public int GetRunCount(string taskName)
@@ -164,12 +164,12 @@ namespace ZENVAFEN.CronTaskScheduler
 
         public bool TaskExists<T>() where T : StandardTask
         {
-            return taskRespository.AllTaskDefinitions.Any(a => a.TaskType == typeof (T));
+            return taskRepository.AllTaskDefinitions.Any(a => a.TaskType == typeof (T));
         }
 
         public bool TaskExists(string taskName)
         {
-            return taskRespository.AllTaskDefinitions.Any(a => a.TaskName == taskName);
+            return taskRepository.AllTaskDefinitions.Any(a => a.TaskName == taskName);
         }
 
         /// <summary>
@@ -180,50 +180,50 @@ namespace ZENVAFEN.CronTaskScheduler
             var sm = state as ScheduleManager;
             // ToList snapshots the matches before RunNow runs, so the schedule dictionary is not
             // enumerated while queueing.
-            sm.taskRespository.Schedules.Where(s => sm.IsReadyToRunNow(s))
+            sm.taskRepository.Schedules.Where(s => sm.IsReadyToRunNow(s))
                 .ToList()
                 .ForEach(f => sm.RunNow(f.Key));
         }
 
         private void AddSchedule(string cronTabExpression, TaskDefinition taskDefinition)
         {
-            if (!taskRespository.Schedules.ContainsKey(taskDefinition))
-                taskRespository.Schedules.Add(taskDefinition, new List<string>());
+            if (!taskRepository.Schedules.ContainsKey(taskDefinition))
+                taskRepository.Schedules.Add(taskDefinition, new List<string>());
 
-            taskRespository.Schedules[taskDefinition].Add(cronTabExpression);
+            taskRepository.Schedules[taskDefinition].Add(cronTabExpression);
         }
 
         private TaskDefinition GetDef(string taskNameOrUniqueId)
         {
             // First look for unique Id
-            var def = taskRespository.AllTaskDefinitions.FirstOrDefault(f => f.UniqueID == taskNameOrUniqueId);
+            var def = taskRepository.AllTaskDefinitions.FirstOrDefault(f => f.UniqueID == taskNameOrUniqueId);
             // An exact UniqueID match wins over a TaskName match.
             if (def != null)
                 return def;
 
             // Look for name match
-            var def2 = taskRespository.AllTaskDefinitions.Where(f => f.TaskName == taskNameOrUniqueId);
+            var nameMatches = taskRepository.AllTaskDefinitions.Where(f => f.TaskName == taskNameOrUniqueId);
 
             // A name shared by several tasks is treated as not found rather than picking one.
-            if (def2.Count() == 1)
-                return def2.First();
+            if (nameMatches.Count() == 1)
+                return nameMatches.First();
 
             throw new InvalidOperationException("Task not found with UniqueID or name of " + taskNameOrUniqueId);
         }
 
         private TaskDefinition GetDef(Type taskType)
         {
-            return taskRespository.AllTaskDefinitions.FirstOrDefault(f => taskType == f.TaskType);
+            return taskRepository.AllTaskDefinitions.FirstOrDefault(f => taskType == f.TaskType);
         }
 
         private RunStat GetRunStat(TaskDefinition taskDefinition)
         {
             // Creates an empty RunStat on demand so completion of an unregistered definition still
             // gets counted.
-            if (!taskRespository.RunStats.ContainsKey(taskDefinition))
-                taskRespository.RunStats.Add(taskDefinition, new RunStat());
+            if (!taskRepository.RunStats.ContainsKey(taskDefinition))
+                taskRepository.RunStats.Add(taskDefinition, new RunStat());
 
-            return taskRespository.RunStats[taskDefinition];
+            return taskRepository.RunStats[taskDefinition];
         }
 
         private bool IsReadyToRunNow(KeyValuePair<TaskDefinition, List<string>> scheduledTask)
@@ -246,7 +246,7 @@ namespace ZENVAFEN.CronTaskScheduler
         private void RunComplete(TaskRunResult result)
         {
             // Parallel tasks complete on several threads at once; unlocked, counts were lost.
-            lock (taskRespository)
+            lock (taskRepository)
             {
                 RunStat r = GetRunStat(result.TaskDefinition);
                 r.LastRunTime = DateTime.Now;
