@@ -82,13 +82,13 @@ namespace ZENVAFEN.CronTaskScheduler
             startTime = startTime.ToTheMinute();
 
             // Parse throws on an invalid expression.
-            CrontabSchedule schedule = NCrontab.CrontabSchedule.Parse(cronTabExpression);
+            CrontabSchedule schedule = CrontabSchedule.Parse(cronTabExpression);
 
             DateTime next = schedule.GetNextOccurrence(startTime.AddMinutes(-1));
 
             // Seconds are dropped so the result compares equal to a minute-truncated now in
             // IsReadyToRunNow.
-            next = new DateTime(next.Year, next.Month, next.Day, next.Hour, next.Minute, 0);
+            next = next.ToTheMinute();
 
             return next;
         }
